@@ -1,0 +1,7 @@
+namespace EvtaRo.Helpers
+{
+    public interface IHashingHelper
+    {
+        string Md5Hash(string input);
+    }
+}

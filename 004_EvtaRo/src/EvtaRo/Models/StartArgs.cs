@@ -1,0 +1,14 @@
+namespace EvtaRo.Models
+{
+    public enum StartArgs
+    {
+        URL,
+        APP,
+        PATH,
+        WIDTH,
+        HEIGHT,
+        CLOSE,
+        WAIT,
+        COLD_START
+    }
+}

@@ -1,0 +1,9 @@
+using EvtaRo.Models;
+
+namespace EvtaRo.Services
+{
+    public interface IHostApiService
+    {
+        Task<WebServerInfo> GetWebserverInfo(string accountCode);
+    }
+}

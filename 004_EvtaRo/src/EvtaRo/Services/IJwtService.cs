@@ -1,0 +1,7 @@
+namespace EvtaRo.Services
+{
+    public interface IJwtService
+    {
+        Task<string> ReadIdToken();
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvtaRo.Services
+{
+    public interface ISessionService
+    {
+        Task<bool> SetIdToken(string idToken, string refreshToken);
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvtaRo.Services
+{
+    public interface IShutdownService
+    {
+        void StopMonitoring();
+        void SetDelay(int seconds);
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvtaRo.Services
+{
+    public interface IStartChromeService
+    {
+        Task<bool> StartChrome(int port);
+    }
+}
