@@ -1,0 +1,7 @@
+namespace SetupUtilities
+{
+    public interface IFileReader
+    {
+        string ReadFile(string filename);
+    }
+}
