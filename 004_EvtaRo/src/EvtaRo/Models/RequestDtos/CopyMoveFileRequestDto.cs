@@ -1,0 +1,8 @@
+namespace EvtaRo.Models.RequestDtos
+{
+    public class CopyMoveFileRequestDto
+    {
+        public string? Src { get; set; }
+        public string? Dest { get; set; }
+    }
+}

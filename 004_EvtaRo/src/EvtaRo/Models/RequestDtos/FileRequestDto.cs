@@ -1,0 +1,7 @@
+namespace EvtaRo.Models.RequestDtos
+{
+    public class FileRequestDto
+    {
+        public string? File { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvtaRo.Models.RequestDtos
+{
+    public class FindMeRequestDto
+    {
+        public string? Title { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvtaRo.Models.RequestDtos
+{
+    public class FolderRequestDto
+    {
+        public string? Folder { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvtaRo.Models.RequestDtos
+{
+    public class OpenUrlRequestDto
+    {
+        public string? Url { get; set; }
+    }
+}

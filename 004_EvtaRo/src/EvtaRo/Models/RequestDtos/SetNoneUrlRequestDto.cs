@@ -1,0 +1,7 @@
+namespace EvtaRo.Models.RequestDtos
+{
+    public class SetNoneUrlRequestDto
+    {
+        public string? Url { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvtaRo.Models
+{
+    public class WebServerInfo
+    {
+        public bool IsValid { get; set; }
+        public string? WebServerUri { get; set; }
+    }
+}
