@@ -116,7 +116,7 @@ namespace EvtaRo.Services
             try
             {
                 _winHelper.WaitForStopMouseActivity();
-                var r = _winHelper.ShellExecute(file);
+                nint r = _winHelper.ShellExecute(file, string.Empty);
                 result = r > 32;
                 return result;
             }

@@ -67,7 +67,7 @@ namespace EvtaRo.Services
 
                 var localPath = _fileSystemHelper.GetLocalFolder();
                 var file2 = _fileSystemHelper.PathCombine(localPath, UTILITIES_FOLDER, "SendMail.exe");
-                _winHelper.RunProcess(file2, sendMailFile);
+                _winHelper.RunProcess(file2, sendMailFile, localPath);
 
                 result = true;
             }
