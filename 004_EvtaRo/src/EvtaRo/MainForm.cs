@@ -128,7 +128,7 @@ namespace EvtaRo
 			});
 			thread.SetApartmentState(ApartmentState.STA); // Set the thread to STA
 			thread.Start();
-			thread.Join(); // Wait for the thread to end
+			while (thread.IsAlive) { Application.DoEvents(); thread.Join(16); } // Wait for the thread to end
 			return accountCode;
 		}
 
