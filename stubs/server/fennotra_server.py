@@ -19,11 +19,15 @@ def b64(data):
     return base64.urlsafe_b64encode(data).rstrip(b"=").decode()
 
 
+def sign(header, payload):
+    return b64(hmac.new(SECRET, f"{header}.{payload}".encode(), hashlib.sha256).digest())
+
+
 def issue_tokens(client_id, expires_in):
     now = int(time.time())
     header = b64(json.dumps({"alg": "HS256", "typ": "JWT"}).encode())
     payload = b64(json.dumps({"sub": client_id, "iat": now, "exp": now + expires_in}).encode())
-    signature = b64(hmac.new(SECRET, f"{header}.{payload}".encode(), hashlib.sha256).digest())
+    signature = sign(header, payload)
     refresh_token = secrets.token_urlsafe(24)
     refresh_tokens[refresh_token] = client_id
     return {"id_token": f"{header}.{payload}.{signature}", "refresh_token": refresh_token}
@@ -32,8 +36,7 @@ def issue_tokens(client_id, expires_in):
 def issued(id_token):
     try:
         header, payload, signature = id_token.split(".")
-        expected = b64(hmac.new(SECRET, f"{header}.{payload}".encode(), hashlib.sha256).digest())
-        return hmac.compare_digest(signature, expected)
+        return hmac.compare_digest(signature, sign(header, payload))
     except ValueError:
         return False
 
