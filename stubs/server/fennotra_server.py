@@ -5,7 +5,8 @@
 - the identity provider: GET /client-setup/{id}/has-mfa, GET /accesstoken?clientId=&idToken=, POST /token (refresh_token
   grant) and POST /login (client_id, expires_in: the sign-in that issues the first tokens);
 - the client's web server: GET /client/{id}/ is the page Chrome opens; it opens a web socket to Fennotra Browser on the
-  port its URL carries and shows that it is connected;
+  port its URL carries and shows that it is connected, then calls the API as the web app does (POST /jb/main/find_me
+  with its own title), shows the answer and reports it to GET /client/{id}/report?port=<port>&find_me=<answer>;
 - files to download: GET /files/{name}.
 Usage: fennotra_server.py --port 8090 [--clients clients.json] [--log requests.log]"""
 import argparse, base64, hashlib, hmac, html, json, os, secrets, sys, time, urllib.parse
@@ -43,11 +44,19 @@ def issued(id_token):
 
 CLIENT_PAGE = """<!DOCTYPE html>
 <html><head><title>Fennotra {client}</title></head>
-<body><h1>Fennotra {client}</h1><p id="status">Connecting...</p>
+<body><h1>Fennotra {client}</h1><p id="status">Connecting...</p><p id="api"></p>
 <script>
 var query = new URLSearchParams(location.search);
 var socket = new WebSocket("ws://127.0.0.1:" + query.get("port") + "/ws");
-socket.onopen = function () {{ document.getElementById("status").textContent = "Connected to Fennotra Browser on port " + query.get("port"); }};
+socket.onopen = function () {{
+  document.getElementById("status").textContent = "Connected to Fennotra Browser on port " + query.get("port");
+  fetch("http://127.0.0.1:" + query.get("port") + "/jb/main/find_me", {{method: "POST", headers: {{"Content-Type": "application/json"}}, body: JSON.stringify({{title: document.title}})}})
+    .then(function (response) {{ return response.text(); }}, function (error) {{ return String(error); }})
+    .then(function (answer) {{
+      document.getElementById("api").textContent = "find_me: " + answer;
+      fetch("report?port=" + query.get("port") + "&find_me=" + encodeURIComponent(answer));
+    }});
+}};
 socket.onclose = function () {{ document.getElementById("status").textContent = "Disconnected"; }};
 </script></body></html>"""
 
@@ -77,6 +86,8 @@ class Handler(BaseHTTPRequestHandler):
                 self.answer(401, json.dumps({"error": "invalid_token"}))
         elif len(parts) == 2 and parts[0] == "client" and parts[1] in self.server.clients:
             self.answer(200, CLIENT_PAGE.format(client=html.escape(parts[1])), "text/html")
+        elif len(parts) == 3 and parts[0] == "client" and parts[2] == "report":
+            self.answer(200, "")
         elif len(parts) == 2 and parts[0] == "files":
             self.answer(200, f"Fennotra file {parts[1]}\n", "application/octet-stream")
         else:

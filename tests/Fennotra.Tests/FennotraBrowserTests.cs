@@ -82,6 +82,7 @@ namespace Fennotra.Tests
                 var app = Screen.Window("^Fennotra ACME$", 60);
                 Assert.NotNull(app);
                 Assert.Contains(Server.Requests, r => r.Contains($"GET /client/ACME/?port={browser.Port} "));
+                Assert.True(WaitFor(() => Server.Requests.Any(r => r.Contains($"GET /client/ACME/report?port={browser.Port}&find_me=%7B%22result%22%3Atrue%7D "))), "the page's own call to the API is answered");
                 Assert.True(WaitFor(() => UserVariable(home, "FennotraAccountCode") == "ACME", 10), "the Client ID is saved");
                 var (_, _, width, height) = Screen.Geometry(app);
                 Assert.Equal(Screen.Xdotool("getdisplaygeometry"), $"{width} {height}");

@@ -22,6 +22,7 @@ namespace EvtaRo
                 {
                     services.Configure<AppSettings>(context.Configuration.GetSection(nameof(AppSettings)));
                     FennotraBrowserDependencyRegistry.RegisterServices(services);
+                    services.AddCors();
                     services.AddMvc();
                 })
                 .Configure(app =>
@@ -38,6 +39,7 @@ namespace EvtaRo
                             await next();
                         }
                     });
+                    app.UseCors(policy => policy.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod());
                     app.UseMvc();
                 })
                 .Build();
