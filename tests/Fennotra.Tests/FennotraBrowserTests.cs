@@ -198,24 +198,37 @@ namespace Fennotra.Tests
         }
 
         [Fact]
-        public void StoredIdTokenIsPassedAtTheNextStartRefreshedWhenExpired()
+        public void StoredIdTokenFollowsTheClientIdsMfaIsPassedAtTheNextStartRefreshedWhenExpired()
         {
-            var expired = Server.Login("DEMO", -60);
-            Assert.Equal(true, Browser.Result("jbrowser/set_id_token", Json(new { idToken = expired["id_token"], refreshToken = expired["refresh_token"] })));
-            Assert.True(WaitFor(() => UserVariable(Browser.Home, "FennotraBrowserIdToken") == (string)expired["id_token"], 10));
-            Assert.Equal(expired["refresh_token"], UserVariable(Browser.Home, "FennotraRefreshToken"));
+            var demo = Server.Login("DEMO", 3600);
+            Assert.Equal(true, Browser.Result("jbrowser/set_id_token", Json(new { idToken = demo["id_token"], refreshToken = demo["refresh_token"] })));
+            Assert.True(WaitFor(() => UserVariable(Browser.Home, "FennotraBrowserIdToken") == (string)demo["id_token"], 10), "DEMO has no MFA");
+
+            // ACME uses MFA, as the identity provider answers at start
+            var expired = Server.Login("ACME", -60);
+            var home = FennotraBrowser.NewHome("ACME");
+            using (var acme = new FennotraBrowser(Server, home))
+            {
+                Assert.NotNull(Screen.Window("^Fennotra ACME$", 60));
+                Assert.Contains(Server.Requests, r => r.Contains("GET /client-setup/ACME/has-mfa "));
+                Assert.Equal(true, acme.Result("jbrowser/set_id_token", Json(new { idToken = expired["id_token"], refreshToken = expired["refresh_token"] })));
+                Assert.True(WaitFor(() => UserVariable(home, "FennotraIdToken") == (string)expired["id_token"], 10));
+                Assert.Equal(expired["refresh_token"], UserVariable(home, "FennotraRefreshToken"));
+                Assert.Null(UserVariable(home, "FennotraBrowserIdToken"));
+            }
+            Assert.True(WaitFor(() => Screen.Windows("^Fennotra ACME$").Length == 0, 20));
 
             // the next start, on a copy of this user's profile
-            var home = NewFolder();
-            Run("cp", $"-r \"{Browser.Home}/.mono\" \"{home}/\"", new Dictionary<string, string>());
-            using (var next = new FennotraBrowser(Server, home, $"--url={Server.Url}/client/ACME/ --width=800 --height=600"))
+            var copy = NewFolder();
+            Run("cp", $"-r \"{home}/.mono\" \"{copy}/\"", new Dictionary<string, string>());
+            using (var next = new FennotraBrowser(Server, copy, "--width=800 --height=600"))
             {
                 var app = Screen.Window("^Fennotra ACME$", 60);
                 Assert.NotNull(app);
                 Assert.Contains(Server.Requests, r => r.Contains("POST /token "));
                 string refreshed = null;
-                Assert.True(WaitFor(() => (refreshed = UserVariable(home, "FennotraBrowserIdToken")) != (string)expired["id_token"], 10));
-                Assert.NotEqual(expired["refresh_token"], UserVariable(home, "FennotraRefreshToken"));
+                Assert.True(WaitFor(() => (refreshed = UserVariable(copy, "FennotraIdToken")) != (string)expired["id_token"], 10));
+                Assert.NotEqual(expired["refresh_token"], UserVariable(copy, "FennotraRefreshToken"));
                 Assert.Contains(Server.Requests, r => r.Contains($"GET /client/ACME/?port={next.Port}&idToken={refreshed} "));
                 var (_, _, width, height) = Screen.Geometry(app);
                 Assert.Equal((800, 600), (width, height));

@@ -12,18 +12,20 @@ namespace EvtaRo.Services
         private readonly IHostApiService _hostApiService;
         private readonly IEnvironmentHelper _environmentHelper;
         private readonly IJwtService _jwtService;
+        private readonly IIdentityProviderService _identityProviderService;
         private readonly IWinHelper _winHelper;
         private readonly IChromeHelper _chromeHelper;
         private readonly IOptions<AppSettings> _appSettings;
         private readonly ILogger<StartChromeService> _logger;
 
-        public StartChromeService(ICommandLineService commandLineService, IHostApiService hostApiService, IEnvironmentHelper environmentHelper, IJwtService jwtService,
+        public StartChromeService(ICommandLineService commandLineService, IHostApiService hostApiService, IEnvironmentHelper environmentHelper, IJwtService jwtService, IIdentityProviderService identityProviderService,
             IWinHelper winHelper, IChromeHelper chromeHelper, IOptions<AppSettings> appSettings, ILogger<StartChromeService> logger)
         {
             _commandLineService = commandLineService;
             _hostApiService = hostApiService;
             _environmentHelper = environmentHelper;
             _jwtService = jwtService;
+            _identityProviderService = identityProviderService;
             _winHelper = winHelper;
             _chromeHelper = chromeHelper;
             _appSettings = appSettings;
@@ -45,6 +47,8 @@ namespace EvtaRo.Services
                 }
             }
 
+            // where the id token is kept depends on whether the Client ID uses MFA
+            _appSettings.Value.HasMfa = await _identityProviderService.GetMfaFlag(_environmentHelper.GetAccountCodeFromEnvironmentVariable());
             var idToken = await _jwtService.ReadIdToken();
             var url = $"{appUrl}{(appUrl!.Contains("?") ? "&" : "?")}port={port}";
             if (!string.IsNullOrEmpty(idToken))
