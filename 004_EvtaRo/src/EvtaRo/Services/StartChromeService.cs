@@ -34,11 +34,12 @@ namespace EvtaRo.Services
 
         public async Task<bool> StartChrome(int port)
         {
+            var accountCode = _environmentHelper.GetAccountCodeFromEnvironmentVariable();
             var appUrl = _commandLineService.GetAppUrl();
             var redirectToWebserverApp = string.IsNullOrEmpty(appUrl);
             if (redirectToWebserverApp)
             {
-                var webServerInfo = await _hostApiService.GetWebserverInfo(_environmentHelper.GetAccountCodeFromEnvironmentVariable());
+                var webServerInfo = await _hostApiService.GetWebserverInfo(accountCode);
                 appUrl = webServerInfo?.WebServerUri;
                 if (string.IsNullOrEmpty(appUrl))
                 {
@@ -48,7 +49,7 @@ namespace EvtaRo.Services
             }
 
             // where the id token is kept depends on whether the Client ID uses MFA
-            _appSettings.Value.HasMfa = await _identityProviderService.GetMfaFlag(_environmentHelper.GetAccountCodeFromEnvironmentVariable());
+            _appSettings.Value.HasMfa = await _identityProviderService.GetMfaFlag(accountCode);
             var idToken = await _jwtService.ReadIdToken();
             var url = $"{appUrl}{(appUrl!.Contains("?") ? "&" : "?")}port={port}";
             if (!string.IsNullOrEmpty(idToken))
