@@ -91,6 +91,29 @@ namespace Fennotra.Tests
         }
 
         [Fact]
+        public void ClearTmpKeepsTheUpdateFolderWhenAFileCannotBeMoved()
+        {
+            var test = NewFolder();
+            var appDir = Path.Combine(test, "app");
+            var package = Path.Combine(test, "~JB~Update", "Packages", "JB");
+            Directory.CreateDirectory(Path.Combine(appDir, "data")); // the package's file "data" cannot replace this folder
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(package, "data"), "new");
+            File.WriteAllText(Path.Combine(package, "FennotraBrowser.exe"), "new");
+
+            using (new AppsConfigBackup())
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(AppsConfig));
+                File.WriteAllLines(AppsConfig, new[] { $"FennotraBrowser={appDir}" });
+                var (exitCode, output) = RunUninstall(appDir, $"/clear_tmp \"{Path.Combine(test, "~JB~Update")}\"", new Dictionary<string, string>());
+                Assert.True(exitCode == 0, output);
+            }
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(appDir, "FennotraBrowser.exe")));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(package, "data")));
+        }
+
+        [Fact]
         public void UpdatesRecordedVersionIsTheEntryUninstallRemoves()
         {
             var test = NewFolder();

@@ -68,6 +68,7 @@ namespace Uninstall
                 }
 
                 string updateFrom = args[1];
+                bool allMoved = true;
                 if (Directory.Exists(updateFrom))
                 {
                     string[] parentDirs = Directory.GetDirectories(updateFrom + "\\Packages");
@@ -86,7 +87,7 @@ namespace Uninstall
                                 }
                                 Directory.Move(dir, destination);
                             }
-                            catch (Exception) { }
+                            catch (Exception) { allMoved = false; }
                         }
 
                         foreach (string file in Directory.GetFiles(item))
@@ -101,7 +102,7 @@ namespace Uninstall
                                 }
                                 File.Move(file, dstFile);
                             }
-                            catch (Exception) { }
+                            catch (Exception) { allMoved = false; }
                         }
                     }
                 }
@@ -114,8 +115,8 @@ namespace Uninstall
 
                 try
                 {
-                    //Delete temporary Update directory
-                    if (Directory.Exists(updateFrom))
+                    //Delete temporary Update directory, unless it still holds files that could not be moved
+                    if (allMoved && Directory.Exists(updateFrom))
                     {
                         Directory.Delete(updateFrom, true);
                     }
@@ -154,7 +155,7 @@ namespace Uninstall
 
                                 //Logs
                                 var logsDir = Path.Combine(appPath, "Logs");
-                                var logsFiles = Directory.GetFiles(logsDir, "*.log");
+                                var logsFiles = Directory.Exists(logsDir) ? Directory.GetFiles(logsDir, "*.log") : new string[0];
                                 var lastMonthLogString = DateTime.Now.Date.AddMonths(-1).ToString("yyyyMMdd");
                                 var lastMonthLogFileName = logsDir + @"\" + lastMonthLogString + ".";
                                 foreach (string logFile in logsFiles)
@@ -359,8 +360,10 @@ namespace Uninstall
                             {
                                 result.Add(UNINSTALL_KEY + "\\" + key);
                             }
+                            productKey.Close();
                         }
                     }
+                    uninstallKey.Close();
                 }
             }
             return result;
