@@ -1,3 +1,5 @@
+extern alias UpdateExe;
+
 using System.Collections.Generic;
 using System.IO;
 using SetupUtilities;
@@ -44,6 +46,10 @@ namespace Fennotra.Tests
             Assert.Equal(new PackageSetupConfiguration { Preinstaller = new List<ActionStep> { Step(false, "a.exe", "1") } }, config);
             Assert.NotEqual(new PackageSetupConfiguration { Preinstaller = new List<ActionStep> { Step(true, "a.exe", "1") } }, config);
             Assert.NotEqual(new PackageSetupConfiguration(), config);
+
+            // Update's copy (MilaVik) compares the same way
+            var updateConfig = new UpdateExe::SetupUtilities.PackageSetupConfiguration { Preinstaller = new List<UpdateExe::SetupUtilities.ActionStep>() };
+            Assert.False(updateConfig.Equals(new UpdateExe::SetupUtilities.PackageSetupConfiguration()));
         }
     }
 }

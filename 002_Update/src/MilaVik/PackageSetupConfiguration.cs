@@ -13,7 +13,7 @@ namespace SetupUtilities
          PackageSetupConfiguration pkg = obj as PackageSetupConfiguration;
          if (pkg == null)
             return false;
-         if (Preinstaller == null)
+         if (Preinstaller == null || pkg.Preinstaller == null)
             return false;
          return Preinstaller.SequenceEqual(pkg.Preinstaller);
       }
@@ -39,7 +39,7 @@ namespace SetupUtilities
          if (ac == null)
             return false;
 
-         return Silent == ac.Silent && Log == ac.Log && this.ActionCommand.Equals(ac.ActionCommand);
+         return Silent == ac.Silent && Log == ac.Log && Equals(this.ActionCommand, ac.ActionCommand);
       }
 
    }

@@ -51,9 +51,10 @@ namespace Update
                      string sValue = hAppKey.GetValue(DISPLAY_NAME, "").ToString();
                      if (sValue == _displayName)
                         lstRet.Add(sKey);
+                     hAppKey.Close();
                   }
                }
-
+               hUinstKey.Close();
             }
          }
          return lstRet;
@@ -82,6 +83,7 @@ namespace Update
             hAppKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
             hAppKey.SetValue("EstimatedSize", appSize, RegistryValueKind.DWord);
          }
+         hAppKey.Close();
          DeleteUninstall(Registry.CurrentUser);
       }
       private long DirSize(DirectoryInfo df)

@@ -87,6 +87,11 @@ namespace Update
                      log(string.Format("Downloading '{0}' - done", fileName));
                      log(string.Format("Decoding '{0}'", fileName));
                      FileCoder_DecryptNoPwd(tmpFile, tmp7zFile);
+                     if (!File.Exists(tmp7zFile))
+                     {
+                        log(string.Format("*** Error decoding '{0}'", fileName));
+                        bRet = false;
+                     }
                      log(string.Format("Decoding '{0}' - done", fileName));
                   }
                }
@@ -134,7 +139,11 @@ namespace Update
             foreach (string file in Directory.GetFiles(tmpDir, "*.7z"))
             {
                log(string.Format("Extracting files from '{0}'", file));
-               RunCmd(exe7z, string.Format("x \"{0}\"", file), tmpDir);
+               if (RunCmd(exe7z, string.Format("x \"{0}\"", file), tmpDir) != 0)
+               {
+                  log(string.Format("*** Error extracting files from '{0}'", file));
+                  bRet = false;
+               }
                   MovePrBar();
                   Thread.Sleep(1024);
                   log(string.Format("Extracting files from '{0}' - done.", file));
@@ -336,7 +345,7 @@ namespace Update
          }
       }
 
-      private void RunCmd(string cmd, string args, string workingDir)
+      private int RunCmd(string cmd, string args, string workingDir)
       {
          StringBuilder sbOutput = new StringBuilder();
 
@@ -365,9 +374,11 @@ namespace Update
          process.BeginOutputReadLine();
          process.BeginErrorReadLine();
          process.WaitForExit();
+         int exitCode = process.ExitCode;
 
          process.Close();
          log(sbOutput.ToString());
+         return exitCode;
       }
 
       private void DeleteDirectory(String dir)
