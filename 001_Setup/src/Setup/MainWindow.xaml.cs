@@ -34,13 +34,18 @@ namespace Setup
 
             var install = new UserControl3();
             ucHost.Content = install;
-            install.PerformInstall(installationFolder, true);
-            install.SetupUpdaterScheduler(installationFolder);
-            new UpdateUninstall(DISPLAY_NAME, installationFolder).UpdateVersion(Assembly.GetExecutingAssembly().GetName().Version.ToString());
-            install.ExecUpdater(installationFolder);
+            var installed = install.PerformInstall(installationFolder, true);
+            if (installed)
+            {
+                install.SetupUpdaterScheduler(installationFolder);
+                new UpdateUninstall(DISPLAY_NAME, installationFolder).UpdateVersion(Assembly.GetExecutingAssembly().GetName().Version.ToString());
+                install.ExecUpdater(installationFolder);
+            }
 
             var done = new UserControl1();
-            done.lblText.Content = $"Fennotra Browser is installed in {installationFolder}.";
+            done.lblText.Content = installed
+                ? $"Fennotra Browser is installed in {installationFolder}."
+                : $"Fennotra Browser could not be installed. The log is in {installationFolder}\\Logs.";
             ucHost.Content = done;
             btnNext.Visibility = Visibility.Collapsed;
             btnCancel.Visibility = Visibility.Collapsed;

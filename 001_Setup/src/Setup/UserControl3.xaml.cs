@@ -59,8 +59,9 @@ namespace Setup
             }
         }
 
-        public void PerformInstall(string installationFolder, bool installCommon)
+        public bool PerformInstall(string installationFolder, bool installCommon)
         {
+            var installed = true;
             var moveFolder = true;
             DoEvents(); // just to be able to see/show the control.
             uc3PrBar.Value = 0; // The "Steps:" value below is dependent on this
@@ -169,7 +170,7 @@ namespace Setup
                         foreach (var dir in tmpExtractedDirs)
                         {
                             var tmpfinalPath = Path.Combine(destFolder, Path.GetFileName(dir));
-                            if (Directory.Exists(tmpfinalPath) && Path.GetFileName(dir) != UTILITIES_FOLDER)
+                            if (moveFolder && Directory.Exists(tmpfinalPath) && Path.GetFileName(dir) != UTILITIES_FOLDER)
                             {
                                 DeleteDirectory(tmpfinalPath);
                             }
@@ -184,7 +185,7 @@ namespace Setup
                         foreach (var file in tmpExtractedFiles)
                         {
                             var finalpth = Path.Combine(destFolder, Path.GetFileName(file));
-                            if (File.Exists(finalpth))
+                            if (moveFolder && File.Exists(finalpth))
                                 File.Delete(finalpth);
 
                             if (moveFolder)
@@ -255,6 +256,7 @@ namespace Setup
             }
             catch (Exception ex)
             {
+                installed = false;
                 if (ex.Message != null)
                 {
                     log(ex.Message);
@@ -280,6 +282,7 @@ namespace Setup
 
             MovePrBar();
             log($"Steps: {uc3PrBar.Value}");
+            return installed;
         }
 
 

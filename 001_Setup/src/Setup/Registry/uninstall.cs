@@ -49,7 +49,9 @@ namespace Setup
                         {
                             toReturn.Add(UNINSTALL_KEY + @"\" + keyName);
                         }
+                        subkey?.Close();
                     }
+                    regUninstallKey.Close();
                 }
             }
 
@@ -79,6 +81,7 @@ namespace Setup
                 rKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
                 rKey.SetValue("EstimatedSize", size, RegistryValueKind.DWord);
             }
+            rKey.Close();
 
             DeleteUninstall(Registry.CurrentUser);
         }
