@@ -117,6 +117,17 @@ namespace Fennotra.Tests
             return body.TryGetValue("result", out var result) ? result : body["text"];
         }
 
+        // what the API answers a page of this origin that asks (CORS preflight) whether it may call it
+        public string AllowedOrigin(string path, string origin)
+        {
+            var request = WebRequest.CreateHttp($"http://127.0.0.1:{Port}/jb/{path}");
+            request.Method = "OPTIONS";
+            request.Headers["Origin"] = origin;
+            request.Headers["Access-Control-Request-Method"] = "POST";
+            using (var response = request.GetResponse())
+                return response.Headers["Access-Control-Allow-Origin"];
+        }
+
         public void Dispose()
         {
             if (!_process.HasExited)

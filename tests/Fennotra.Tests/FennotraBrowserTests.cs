@@ -139,6 +139,7 @@ namespace Fennotra.Tests
             Assert.Equal(true, Browser.Result("jbrowser/open_file", Json(new { file = dir + "/doc.txt" })));
             Assert.Equal(false, Browser.Result("jbrowser/open_file", Json(new { file = dir + "/missing.txt" })));
             Assert.Equal(true, Browser.Result("jbrowser/open_url", Json(new { url = Server.Url + "/files/page" })));
+            Assert.Equal("Url parameter is not a web address", Browser.Post("jbrowser/open_url", Json(new { url = dir + "/doc.txt" })).Body["error"]);
             Assert.Equal(downloads, Browser.Result("jbrowser/download_folder"));
 
             Assert.Equal(true, Browser.Result("jbrowser/download_file", Json(new { url = Server.Url + "/files/report.pdf", file = dir + "/report.pdf" })));
@@ -189,9 +190,13 @@ namespace Fennotra.Tests
             Assert.Contains("filename=\"invoice.pdf\"", mail);
             Assert.Equal("Subject parameter is missing", Browser.Post("jbrowser/send_mail", Json(new { recipients = new[] { "ann@example.com" }, body = "x" })).Body["error"]);
 
-            Assert.Contains("Printer", (string)Browser.Result("jbrowser/print_settings"));
+            var settings = (string)Browser.Result("jbrowser/print_settings");
+            Assert.Contains("Printer", settings);
             Assert.Equal(true, Browser.Result("jbrowser/print", Json(new { file = dir + "/invoice.pdf", settings = "copies=2" })));
             Assert.Equal("invoice", File.ReadAllText(Path.Combine(FennotraBrowser.Utilities, "spool", "invoice.pdf")));
+            File.WriteAllText(dir + "/my invoice.pdf", "my invoice");
+            Assert.Equal(true, Browser.Result("jbrowser/print", Json(new { file = dir + "/my invoice.pdf", settings })));
+            Assert.Equal("my invoice", File.ReadAllText(Path.Combine(FennotraBrowser.Utilities, "spool", "my invoice.pdf")));
             var (_, failed) = Browser.Post("jbrowser/print", Json(new { file = dir + "/missing.pdf", settings = "copies=1" }));
             Assert.Equal(false, failed["result"]);
             Assert.StartsWith("Error", (string)failed["error"]);
@@ -241,6 +246,8 @@ namespace Fennotra.Tests
             Assert.Equal(true, Browser.Result("main/find_me", Json(new { title = "Fennotra DEMO" })));
             Assert.Equal(_running.AppWindow, Screen.Xdotool("getwindowfocus"));
             Assert.Equal(false, Browser.Result("main/find_me", Json(new { title = "No such window" })));
+            Assert.Equal(Server.Url, Browser.AllowedOrigin("main/find_me", Server.Url));
+            Assert.Null(Browser.AllowedOrigin("main/find_me", "http://elsewhere.example"));
 
             Assert.Equal(true, Browser.Result("main/set_wnd_size", Json(new { title = "Fennotra DEMO", width = 800, height = 600 })));
             var screen = Screen.Xdotool("getdisplaygeometry").Split(' ').Select(int.Parse).ToArray();

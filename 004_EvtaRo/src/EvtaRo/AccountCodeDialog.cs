@@ -166,7 +166,7 @@ namespace EvtaRo
 			{
 				errorLabel.Visible = false;
 
-				ClientID = _textBox.Text.ToUpper();
+				ClientID = _textBox.Text.ToUpperInvariant();
 
 				var info = await _hostApiService.GetWebserverInfo(ClientID);
 				if (info != null && info.IsValid)
@@ -196,6 +196,15 @@ namespace EvtaRo
 		{
 			_textBox.Text = string.Empty;
 			errorLabel.Visible = false;
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				dialogForm.Dispose();
+			}
+			base.Dispose(disposing);
 		}
 
 		protected override bool RunDialog(IntPtr hwndOwner)

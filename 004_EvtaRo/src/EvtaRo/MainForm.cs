@@ -81,6 +81,7 @@ namespace EvtaRo
 			catch (Exception ex)
 			{
 				_logger.LogError(ex.Message);
+				Environment.Exit(-1);
 			}
 		}
 
@@ -91,6 +92,7 @@ namespace EvtaRo
 			Thread thread = new Thread(() =>
 			{
 				using (OpenFileDialog fdlg = new OpenFileDialog())
+				using (var owner = new Form() { TopMost = true, WindowState = FormWindowState.Minimized })
 				{
 					fdlg.InitialDirectory = folderPath;
 					fdlg.Title = title;
@@ -99,7 +101,7 @@ namespace EvtaRo
 					fdlg.RestoreDirectory = true;
 					fdlg.Multiselect = multiselect;
 
-					if (fdlg.ShowDialog(new Form() { TopMost = true, WindowState = FormWindowState.Minimized }) == DialogResult.OK)
+					if (fdlg.ShowDialog(owner) == DialogResult.OK)
 					{
 						file_list.AddRange(fdlg.FileNames);
 					}
@@ -138,12 +140,13 @@ namespace EvtaRo
 			Thread thread = new Thread(() =>
 			{
 				using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog())
+				using (var owner = new Form() { TopMost = true, WindowState = FormWindowState.Minimized })
 				{
 					folderBrowserDialog.SelectedPath = folderPath;
 					folderBrowserDialog.ShowNewFolderButton = true;
 					folderBrowserDialog.Description = title;
 
-					if (folderBrowserDialog.ShowDialog(new Form() { TopMost = true, WindowState = FormWindowState.Minimized }) == DialogResult.OK)
+					if (folderBrowserDialog.ShowDialog(owner) == DialogResult.OK)
 					{
 						folder = folderBrowserDialog.SelectedPath;
 					}

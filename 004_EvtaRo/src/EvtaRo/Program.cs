@@ -1,6 +1,7 @@
 using EvtaRo.Models;
 using EvtaRo.Services;
 using Microsoft.AspNetCore;
+using Microsoft.Extensions.Options;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -39,7 +40,8 @@ namespace EvtaRo
                             await next();
                         }
                     });
-                    app.UseCors(policy => policy.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod());
+                    var appSettings = app.ApplicationServices.GetRequiredService<IOptions<AppSettings>>().Value;
+                    app.UseCors(policy => policy.SetIsOriginAllowed(origin => origin == appSettings.AppOrigin).AllowAnyHeader().AllowAnyMethod());
                     app.UseMvc();
                 })
                 .Build();

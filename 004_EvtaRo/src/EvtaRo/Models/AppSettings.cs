@@ -7,5 +7,6 @@ namespace EvtaRo.Models
         public string? IdentityProviderBaseUri { get; set; }
         public bool HasMfa { get; set; }
         public string? ChromePath { get; set; }
+        public string? AppOrigin { get; set; }
     }
 }

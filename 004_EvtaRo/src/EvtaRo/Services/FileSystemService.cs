@@ -168,6 +168,7 @@ namespace EvtaRo.Services
                     catch (Exception ex)
                     {
                         _logger.LogError("Failed to read the file from the temporary copy: " + ex.Message);
+                        throw;
                     }
                     finally
                     {

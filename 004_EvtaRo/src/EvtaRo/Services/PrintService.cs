@@ -1,6 +1,7 @@
 using EvtaRo.Helpers;
 using EvtaRo.Models.RequestDtos;
 using Microsoft.Extensions.Logging;
+using System.Text.RegularExpressions;
 
 namespace EvtaRo.Services
 {
@@ -36,8 +37,8 @@ namespace EvtaRo.Services
             }
             catch (Exception ex)
             {
-                result = ex.Message;
                 _logger.LogError(ex.Message);
+                throw;
             }
             finally
             {
@@ -59,7 +60,7 @@ namespace EvtaRo.Services
                 var parms = new List<string> { "print", file, settings };
                 var localPath = _fileSystemHelper.GetLocalFolder();
                 var exeLocation = _fileSystemHelper.PathCombine(localPath, UTILITIES_FOLDER, "Fennotra.Printing.Utility.exe");
-                var output = _winHelper.RunProcessWithOutputAndTimeout(exeLocation, string.Join(" ", parms), null, 60);
+                var output = _winHelper.RunProcessWithOutputAndTimeout(exeLocation, string.Join(" ", parms.Select(QuoteArgument)), null, 60);
                 if(output.Any() && !string.IsNullOrEmpty(output.First())) 
                 {
                     if(!output.First().StartsWith("Error"))
@@ -83,6 +84,12 @@ namespace EvtaRo.Services
             }
 
             return result;
+        }
+
+        // one argument of a command line, as Windows programs read it back: quoted, with the backslashes before a quote or the end doubled
+        private static string QuoteArgument(string argument)
+        {
+            return "\"" + Regex.Replace(argument, @"(\\*)(""|\z)", m => new string('\\', m.Groups[1].Length * 2) + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
         }
     }
 }

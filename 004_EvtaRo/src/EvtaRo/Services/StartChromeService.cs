@@ -47,6 +47,8 @@ namespace EvtaRo.Services
                     return false;
                 }
             }
+            // the web app's origin, the only one whose pages may call the API
+            _appSettings.Value.AppOrigin = Uri.TryCreate(appUrl, UriKind.Absolute, out var appUri) ? appUri.GetLeftPart(UriPartial.Authority) : null;
 
             // where the id token is kept depends on whether the Client ID uses MFA
             _appSettings.Value.HasMfa = await _identityProviderService.GetMfaFlag(accountCode);
