@@ -55,6 +55,7 @@ namespace Update
                   }
                }
                hUinstKey.Close();
+
             }
          }
          return lstRet;
