@@ -124,6 +124,7 @@ namespace Fennotra.Tests
             request.Method = "OPTIONS";
             request.Headers["Origin"] = origin;
             request.Headers["Access-Control-Request-Method"] = "POST";
+            request.ContentLength = 0; // else Mono now and then fails to send an OPTIONS request ("Error writing headers")
             using (var response = request.GetResponse())
                 return response.Headers["Access-Control-Allow-Origin"];
         }
@@ -142,9 +143,13 @@ namespace Fennotra.Tests
     {
         public static string Xdotool(string args) => Run("xdotool", args, new Dictionary<string, string>()).Output.Trim();
 
-        // top-level windows named so (a regular expression), the visible ones unless told
-        public static string[] Windows(string name, bool onlyVisible = true) =>
-            Xdotool($"search {(onlyVisible ? "--onlyvisible" : "")} --maxdepth 1 --name \"{name}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        // top-level windows named so (a regular expression), the visible ones unless told;
+        // a window that goes away during the search stops xdotool with an X error, so it searches again
+        public static string[] Windows(string name, bool onlyVisible = true)
+        {
+            var found = Xdotool($"search {(onlyVisible ? "--onlyvisible" : "")} --maxdepth 1 --name \"{name}\"");
+            return found.Contains("X Error") ? Windows(name, onlyVisible) : found.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
 
         public static string Window(string name, int seconds = 30)
         {
