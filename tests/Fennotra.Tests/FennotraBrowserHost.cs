@@ -49,7 +49,7 @@ namespace Fennotra.Tests
         private readonly Process _process;
         public readonly string Home;
         public readonly string OpenedLog;
-        public static readonly string Utilities = Path.Combine(Path.GetDirectoryName(Output("004_EvtaRo/src/EvtaRo", "FennotraBrowser.exe")), "utilities");
+        public static readonly string Utilities = Path.Combine(Path.GetDirectoryName(Output("src/EvtaRo", "FennotraBrowser.exe")), "utilities");
 
         public FennotraBrowser(StubServer server, string home, string args = "")
         {

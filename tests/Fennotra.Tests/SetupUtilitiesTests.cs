@@ -47,7 +47,7 @@ namespace Fennotra.Tests
             Assert.NotEqual(new PackageSetupConfiguration { Preinstaller = new List<ActionStep> { Step(true, "a.exe", "1") } }, config);
             Assert.NotEqual(new PackageSetupConfiguration(), config);
 
-            // Update's copy (MilaVik) compares the same way
+            // Update's copy compares the same way
             var updateConfig = new UpdateExe::SetupUtilities.PackageSetupConfiguration { Preinstaller = new List<UpdateExe::SetupUtilities.ActionStep>() };
             Assert.False(updateConfig.Equals(new UpdateExe::SetupUtilities.PackageSetupConfiguration()));
         }

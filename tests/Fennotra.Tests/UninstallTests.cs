@@ -16,7 +16,7 @@ namespace Fennotra.Tests
         // Uninstall.exe from the app folder, started the README's way: stubs/mono-win
         private static (int ExitCode, string Output) RunUninstall(string appDir, string args, Dictionary<string, string> environment)
         {
-            File.Copy(Output(@"003_Uninstall/src/Fennotra_Software/Uninstall", "Uninstall.exe"), Path.Combine(appDir, "Uninstall.exe"), true);
+            File.Copy(Output(@"src/Uninstall", "Uninstall.exe"), Path.Combine(appDir, "Uninstall.exe"), true);
             return Run(Path.Combine(Stubs, "mono-win"), $"\"{Path.Combine(appDir, "Uninstall.exe")}\" {args}", environment);
         }
 
