@@ -249,8 +249,8 @@ namespace Setup
                 MovePrBar();
 
                 var appFPath = installationFolder + @"\JonasBrowser.exe";
-                var ass = new MakeAssociation();
-                ass.Apply(".FennotraApp", "FennotraApplication", "Fennotra Application", appFPath, RunCmd);
+                var association = new MakeAssociation();
+                association.Apply(".FennotraApp", "FennotraApplication", "Fennotra Application", appFPath, RunCmd);
 
                 MovePrBar();
             }

@@ -13,8 +13,8 @@ namespace SetupUtilities
 
       public T Deserialize<T>(String jsonstring) where T : class
       {
-         JavaScriptSerializer significant = new JavaScriptSerializer();
-         return significant.Deserialize<T>(jsonstring);
+         JavaScriptSerializer serializer = new JavaScriptSerializer();
+         return serializer.Deserialize<T>(jsonstring);
       }
 
       public T DeserializeFromFile<T>(String filename) where T : class
