@@ -22,15 +22,13 @@ namespace EvtaRo.Services
         public List<string> ReadFolder( FolderRequestDto data)
         {
             var folder = data.Folder ?? throw new InvalidOperationException("Folder parameter is missing");
-            var result = _fileSystemHelper.GetDirectoryFiles(folder).ToList();
-            return result;
+            return _fileSystemHelper.GetDirectoryFiles(folder).ToList();
         }
 
         public bool FileExists(FileRequestDto data)
         {
             var file = data.File ?? throw new InvalidOperationException();
-            var result = _fileSystemHelper.FileExists(file);
-            return result;
+            return _fileSystemHelper.FileExists(file);
         }
 
         public bool CopyFile(CopyMoveFileRequestDto data)
@@ -191,7 +189,7 @@ namespace EvtaRo.Services
             var title = data.Title ?? string.Empty;
             var folderPath = data.FolderPath;
             var winFilter = data.Filter ?? string.Empty;
-            var filterIndex = (data.FilterIndex.GetValueOrDefault());
+            var filterIndex = data.FilterIndex.GetValueOrDefault();
 
             var result = _formManagerService.SelectFilesOrFolder(operation, title, folderPath, winFilter, filterIndex);
 
@@ -203,9 +201,7 @@ namespace EvtaRo.Services
             var folder = data.Folder ?? throw new InvalidOperationException("Folder parameter is missing");
 
             _fileSystemHelper.CreateDirectory(folder);
-            var result = _fileSystemHelper.DirectoryExists(folder);
-
-            return result;
+            return _fileSystemHelper.DirectoryExists(folder);
         }
     }
 }

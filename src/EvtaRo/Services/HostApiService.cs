@@ -52,9 +52,7 @@ namespace EvtaRo.Services
 
             var resultContent = await result.Content.ReadAsStringAsync();
             var responseData = JsonConvert.DeserializeObject<string>(resultContent);
-            var webServerInfo = JsonConvert.DeserializeObject<WebServerInfo>(responseData);
-
-            return webServerInfo;
+            return JsonConvert.DeserializeObject<WebServerInfo>(responseData);
         }
     }
 }

@@ -35,9 +35,7 @@ namespace EvtaRo.Services
             }
 
             var resultContent = await result.Content.ReadAsStringAsync();
-            var hasMfa = JsonConvert.DeserializeObject<bool>(resultContent);
-
-            return hasMfa;
+            return JsonConvert.DeserializeObject<bool>(resultContent);
         }
 
         public async Task<TokenExchangeResponse?> ExchangeIdToken(string accountCode, string idToken)
@@ -57,9 +55,7 @@ namespace EvtaRo.Services
             }
 
             var resultContent = await result.Content.ReadAsStringAsync();
-            var tokenExchangeResponse = JsonConvert.DeserializeObject<TokenExchangeResponse>(resultContent);
-
-            return tokenExchangeResponse;
+            return JsonConvert.DeserializeObject<TokenExchangeResponse>(resultContent);
         }
 
         public async Task<TokenRefreshResponse?> RefreshTokens(string accountCode, string refreshToken)
@@ -93,9 +89,7 @@ namespace EvtaRo.Services
             }
 
             var resultContent = await response.Content.ReadAsStringAsync();
-            var refreshResponse = JsonConvert.DeserializeObject<TokenRefreshResponse>(resultContent);
-
-            return refreshResponse;
+            return JsonConvert.DeserializeObject<TokenRefreshResponse>(resultContent);
         }
     }
 }

@@ -29,9 +29,7 @@ namespace EvtaRo.Services
         {
             var variableName = _appSettings.Value.HasMfa? "FennotraIdToken" : "FennotraBrowserIdToken";
             var idToken = _environmentHelper.GetUserEnvironmentVariable(variableName);
-            var validToken = await ValidateToken(idToken);
-
-            return validToken;
+            return await ValidateToken(idToken);
         }
         
         private async Task<string?> ValidateToken(string? idToken)
@@ -78,8 +76,7 @@ namespace EvtaRo.Services
         {
             try
             {
-                var refreshResult = await _identityProviderService.RefreshTokens(accountCode, refreshToken);
-                return refreshResult;
+                return await _identityProviderService.RefreshTokens(accountCode, refreshToken);
             }
             catch(Exception ex)
             {
